@@ -77,8 +77,8 @@ public static class InstalledIntegrity
     public static void VerifyApplication(string directory)
     {
         CommercialProfile.RequireConfigured();
-        var manifest = UpdateProtocol.Verify(File.ReadAllText(Path.Combine(directory, "release.json")));
-        var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "CellPrintCommercialHttpsTest", "Managed", "packages");
+        var manifest = UpdateProtocol.Verify(File.ReadAllText(Path.Combine(directory, "release.json")), CommercialProfile.UpdateFingerprint);
+        var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), CommercialProfile.StorageName, "Managed", "packages");
         Directory.CreateDirectory(folder);
         RejectLinks(folder);
         var package = Path.Combine(folder, manifest.Version + ".zip");
@@ -98,7 +98,7 @@ public static class InstalledIntegrity
             // oversized body fails while it is being read.
             using var client = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }) { Timeout = TimeSpan.FromMinutes(5), MaxResponseContentBufferSize = UpdateProtocol.MaxPackage };
             CommercialProfile.RequireConfigured();
-            using var response = client.GetAsync("https://updates.example/api/print-updates/v1/packages/" + release.Version).GetAwaiter().GetResult();
+            using var response = client.GetAsync(CommercialProfile.Server + "/api/print-updates/v1/packages/" + release.Version).GetAwaiter().GetResult();
             response.EnsureSuccessStatusCode();
             var bytes = response.Content.ReadAsByteArrayAsync().GetAwaiter().GetResult();
             if (bytes.Length != release.Size || bytes.Length > UpdateProtocol.MaxPackage) throw new IOException("Неверный размер архива.");
