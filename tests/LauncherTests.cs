@@ -7,7 +7,7 @@ using System.Text.Json;
 using Xunit;
 
 [Collection("launcher")]
-public class LauncherTests
+public class LauncherTests : IDisposable
 {
     readonly UpdateServer server;
     readonly string home = Signing.Folder();
@@ -21,6 +21,9 @@ public class LauncherTests
         foreach (var file in Directory.GetFiles(server.Releases)) File.Delete(file);
         foreach (var folder in new[] { ".local/share", ".config", "Desktop" }) Directory.CreateDirectory(Path.Combine(home, folder));
     }
+
+    public void Dispose() => Directory.Delete(home, true);
+    string Folder() => Directory.CreateDirectory(Path.Combine(home, Guid.NewGuid().ToString("N"))).FullName;
 
     /// <summary>
     /// Runs file until it exits, or until the program that it starts runs with its health
@@ -50,7 +53,7 @@ public class LauncherTests
     string Install(string version)
     {
         server.Publish(UpdateServer.Build("CellPrintCommercial"), version);
-        var installer = Directory.CreateTempSubdirectory("cellprint-installer-").FullName;
+        var installer = Folder();
         File.Copy(Path.Combine(server.Releases, version + ".zip"), Path.Combine(installer, "application.zip"));
         File.Copy(Path.Combine(server.Releases, version + ".json"), Path.Combine(installer, "release.json"));
         foreach (var file in Directory.GetFiles(UpdateServer.Build("Windows"), "CellPrintCommercialLauncher.*"))
@@ -123,7 +126,7 @@ public class LauncherTests
     {
         var logged = server.Log.Length;
         Install("1.0.0");
-        var broken = Directory.CreateTempSubdirectory("cellprint-broken-").FullName;
+        var broken = Folder();
         foreach (var file in Directory.GetFiles(UpdateServer.Build("CellPrintCommercial")))
             File.Copy(file, Path.Combine(broken, Path.GetFileName(file)));
         File.WriteAllText(Path.Combine(broken, "CellPrintCommercial.exe"), "#!/bin/sh\nexit 1\n");
