@@ -27,7 +27,11 @@ public sealed class UpdateServer : IDisposable
 
     public string Log { get { lock (log) return log.ToString(); } }
     /// <summary>Makes folder the signed release version on this server.</summary>
-    public void Publish(string folder, string version) => Start(Exe("UpdateServer"), null, new(), "publish", folder, version, Releases).WaitForExit();
+    public void Publish(string folder, string version)
+    {
+        using var publish = Start(Exe("UpdateServer"), null, new(), "publish", folder, version, Releases);
+        publish.WaitForExit();
+    }
     public void Dispose() { process.Kill(true); process.Dispose(); }
 
     /// <summary>A stand-in's build output, of the same configuration as these tests.</summary>
