@@ -398,8 +398,3 @@ static class Program
         catch { }
     }
 }
-/// <summary>
-/// Sets up Windows Forms visual styles, GDI+-free text rendering and system-aware DPI scaling
-/// before any message box is shown.
-/// </summary>
-static class ApplicationConfiguration { public static void Initialize() { Application.EnableVisualStyles(); Application.SetCompatibleTextRenderingDefault(false); Application.SetHighDpiMode(HighDpiMode.SystemAware); } }
