@@ -159,29 +159,29 @@ static class Program
 
     static void Install()
     {
-        var base_ = AppContext.BaseDirectory;
-        var envelope = File.ReadAllText(Path.Combine(base_, "release.json"));
+        var baseDirectory = AppContext.BaseDirectory;
+        var envelope = File.ReadAllText(Path.Combine(baseDirectory, "release.json"));
         var release = UpdateProtocol.Verify(envelope, CommercialProfile.UpdateFingerprint);
         // A lower version is refused, while an equal version reinstalls that release into a new
         // slot.
         if (state.Current is not null && Version.Parse(release.Version) < Version.Parse(state.Current.Version))
             throw new InvalidOperationException("Этот установщик старее установленной программы.");
-        var slot = Unpack(envelope, Path.Combine(base_, "application.zip"));
+        var slot = Unpack(envelope, Path.Combine(baseDirectory, "application.zip"));
         // Keep a rollback source for an automatic update that appears immediately, but DO NOT
         // promote it before this user confirms a healthy launch. Rollback targets must be healthy.
-        File.Copy(Path.Combine(base_, "application.zip"), Package(release.Version), true);
+        File.Copy(Path.Combine(baseDirectory, "application.zip"), Package(release.Version), true);
         Atomic(Manifest(release.Version), envelope);
         var launchHome = Path.Combine(Root, "launcher");
         foreach (var name in new[] { "CellPrintCommercialLauncher.exe", "CellPrintCommercialLauncher.dll",
                                      "CellPrintCommercialLauncher.deps.json", "CellPrintCommercialLauncher.runtimeconfig.json" })
-            File.Copy(Path.Combine(base_, name), Path.Combine(launchHome, name), true);
+            File.Copy(Path.Combine(baseDirectory, name), Path.Combine(launchHome, name), true);
         // There are three cases. With no current slot, the new slot is used at once. If the
         // release is newer, e.g. 1.3.0 over 1.2.0, Pending becomes "1.3.0", Current stays 1.2.0,
         // and the next launch unpacks it as a trial. Otherwise (the same version), the new slot
         // replaces Current directly.
         if (state.Current is null) { state.Current = slot; state.Trial = false; }
         else if (Version.Parse(release.Version) > Version.Parse(state.Current.Version))
-        { File.Copy(Path.Combine(base_, "application.zip"), Package(release.Version), true); Atomic(Manifest(release.Version), envelope); state.Pending = release.Version; }
+        { File.Copy(Path.Combine(baseDirectory, "application.zip"), Package(release.Version), true); Atomic(Manifest(release.Version), envelope); state.Pending = release.Version; }
         else { state.Current = slot; state.Trial = false; }
         Save();
 
@@ -270,12 +270,11 @@ static class Program
             // this one.
             var nonce = Guid.NewGuid().ToString("N");
             var healthMarker = Path.Combine(Root, "health", nonce);
-            var started = Process.Start(new ProcessStartInfo(Path.Combine(directory,
+            process = Process.Start(new ProcessStartInfo(Path.Combine(directory,
                 "CellPrintCommercial.exe"))
             { UseShellExecute = false, WorkingDirectory = directory,
               ArgumentList = { "--managed-launch", "--update-health", nonce } }) ??
                 throw new IOException("Application did not start");
-            process = started;
             var healthy = false;
             // ~90 seconds has two margins for a slow start, while a process that renders but never
             // writes its health marker cannot spin forever and consume later updates.

@@ -77,14 +77,14 @@ public static class InstalledIntegrity
     public static void VerifyApplication(string directory)
     {
         CommercialProfile.RequireConfigured();
-        var manifest = UpdateProtocol.Verify(File.ReadAllText(Path.Combine(directory, "release.json")), CommercialProfile.UpdateFingerprint);
+        var release = UpdateProtocol.Verify(File.ReadAllText(Path.Combine(directory, "release.json")), CommercialProfile.UpdateFingerprint);
         var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), CommercialProfile.StorageName, "Managed", "packages");
         Directory.CreateDirectory(folder);
         RejectLinks(folder);
-        var package = Path.Combine(folder, manifest.Version + ".zip");
-        // A cached package is reused, and Verify hashes it against the manifest again.
-        if (!File.Exists(package)) DownloadReference(package, manifest);
-        Verify(directory, package, manifest);
+        var package = Path.Combine(folder, release.Version + ".zip");
+        // A cached package is reused, and Verify hashes it against the release again.
+        if (!File.Exists(package)) DownloadReference(package, release);
+        Verify(directory, package, release);
     }
 
     private static void DownloadReference(string package, Release release)
